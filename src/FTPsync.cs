@@ -290,10 +290,10 @@ namespace AutoUpdateUSB
 
         public static void ReplaceOldProgram(string drivepath)
         {
-            if (!File.Exists(drivepath + @"updateusb\replaced.txt"))
+            if (!File.Exists(drivepath + @"UpdateUSB\replaced.txt"))
             {
-                File.Create(drivepath + @"updateusb\replaced.txt");
-                File.Copy(drivepath + @"updateusb\Fenbedex Manual System.exe", drivepath + @"Fenbedex Manual System.exe", true);
+                File.Create(drivepath + @"UpdateUSB\replaced.txt");
+                File.Copy(drivepath + @"UpdateUSB\Fenbedex Manual System.exe", drivepath + @"Fenbedex Manual System.exe", true);
             }
         }
 
