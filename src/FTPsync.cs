@@ -89,6 +89,7 @@ namespace AutoUpdateUSB
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(path));
                     TransferOperationResult result = session.GetFiles(remotePath, path, false, transferOptions);
+                    result.Check();
                     return result.IsSuccess;
                 }
             }
@@ -201,7 +202,6 @@ namespace AutoUpdateUSB
                 if (doUpdate) 
                 {
                 	Console.WriteLine("Checking for updates...");
-                	File.WriteAllText(_drivePath + "updated.txt", timerDate);
                     if (GetUpdateFileList())
                     {
                         var updateFileList = GetUpdateFilesFromXml();
@@ -229,7 +229,7 @@ namespace AutoUpdateUSB
                                     if (session.FileExists(remotePath))
                                     {
                                         Directory.CreateDirectory(Path.GetDirectoryName(path));
-                                        session.GetFiles(remotePath, path, false, transferOptions);
+                                        session.GetFiles(remotePath, path, false, transferOptions).Check();
                                     }
                                 }
                             }
@@ -251,6 +251,7 @@ namespace AutoUpdateUSB
                     }
                     GetReleaseNotes(_drivePath);
                     ReplaceOldProgram(_drivePath);
+                    File.WriteAllText(_drivePath + "updated.txt", timerDate);
                     myTimer.Stop();
                     Console.WriteLine("Update Completed! Time Elapsed: " + Timercount +" Seconds.");					
                     Console.WriteLine("Press enter to exit.");
@@ -292,7 +293,7 @@ namespace AutoUpdateUSB
         {
             if (!File.Exists(drivepath + @"UpdateUSB\replaced.txt"))
             {
-                File.Create(drivepath + @"UpdateUSB\replaced.txt");
+                File.Create(drivepath + @"UpdateUSB\replaced.txt").Dispose();
                 File.Copy(drivepath + @"UpdateUSB\Fenbedex Manual System.exe", drivepath + @"Fenbedex Manual System.exe", true);
             }
         }
@@ -322,7 +323,7 @@ namespace AutoUpdateUSB
                 var path = drivePath;
                 if (session.FileExists(remotePath))
                 {
-                    session.GetFiles(remotePath, path);
+                    session.GetFiles(remotePath, path).Check();
                 }
             }
         }

@@ -139,6 +139,7 @@ namespace AutoUpdateUSB.Tests
             string output = Run("y\n\n", false);
             Assert.Contains("Error: ", output);
             Assert.EndsWith(Launched + "\n", output);
+            Assert.False(Has("updated.txt"));
         }
 
         [Fact]
