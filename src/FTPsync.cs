@@ -98,7 +98,7 @@ namespace AutoUpdateUSB
 
         private static UsbUpdateList GetUpdateFilesFromXml()
         {
-            UsbUpdateList settings;
+            UsbUpdateList updateList;
             String localUpdateListFile = ConfigurationManager.AppSettings["UsbUpdateListFilename"].ToString();
             String localUpdateListPath = ConfigurationManager.AppSettings["UsbUpdateListUsbPath"].ToString();
             String updateListFilePath = _drivePath + localUpdateListPath + localUpdateListFile;
@@ -107,20 +107,20 @@ namespace AutoUpdateUSB
 
             using (FileStream stream = new FileStream(updateListFilePath, FileMode.Open))
             {
-                settings = (UsbUpdateList)sReader.Deserialize(stream);
+                updateList = (UsbUpdateList)sReader.Deserialize(stream);
             }
 
-            return settings;
+            return updateList;
         }
 
         private static UsbLaunchSettings GetLaunchSettingsFromXml()
         {
-            String updateListFilePath = _drivePath + @"UpdateUSB\UsbLaunchSettings.xml";
+            String launchSettingsFilePath = _drivePath + @"UpdateUSB\UsbLaunchSettings.xml";
             UsbLaunchSettings settings;
 
             XmlSerializer sReader = new XmlSerializer(typeof(UsbLaunchSettings));
 
-            using (FileStream stream = new FileStream(updateListFilePath, FileMode.Open))
+            using (FileStream stream = new FileStream(launchSettingsFilePath, FileMode.Open))
             {
                 settings = (UsbLaunchSettings)sReader.Deserialize(stream);
             }
@@ -136,8 +136,8 @@ namespace AutoUpdateUSB
         public static bool DoUpdate()
         {
             Console.WriteLine("Would you like to update?(Y/N)");
-            string a = Console.ReadLine();
-            if (a == "Y" || a == "y" || a == "Yes" || a == "YES" || a == "yes")
+            string answer = Console.ReadLine();
+            if (answer == "Y" || answer == "y" || answer == "Yes" || answer == "YES" || answer == "yes")
             {
                 return true;
             }
@@ -301,12 +301,12 @@ namespace AutoUpdateUSB
         public static void GetReleaseNotes(string drivePath)
         {
             var listoffiles = Directory.GetFiles(drivePath);
-            foreach (var a in listoffiles)
+            foreach (var file in listoffiles)
             {
-                if (a.Length >= 10 && a.Substring(3, 7) == "Release")
+                if (file.Length >= 10 && file.Substring(3, 7) == "Release")
                 {
-                    Console.WriteLine(a);
-                    File.Delete(a);
+                    Console.WriteLine(file);
+                    File.Delete(file);
                 }
             }
             using (Session session = new Session ())
