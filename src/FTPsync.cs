@@ -147,8 +147,7 @@ namespace AutoUpdateUSB
         private static void SynchFolder()
         {
             Boolean doUpdate = false;
-            string timerDate = "";
-            timerDate = DateTime.Now.ToShortDateString();
+            string timerDate = DateTime.Now.ToShortDateString();
             timerDate = timerDate.Replace("/", "-");
             Timer myTimer = new Timer(1000);
             myTimer.Elapsed += Timertick;
@@ -191,8 +190,7 @@ namespace AutoUpdateUSB
 
                 if (File.Exists(_drivePath + "updated.txt")) {
                     string old         = File.ReadAllText(_drivePath + "updated.txt");
-                	var    olddatetime = new DateTime();
-                	olddatetime = Convert.ToDateTime(old);
+                	var    olddatetime = Convert.ToDateTime(old);
                 	if ((DateTime.Now - olddatetime).TotalDays >= _updateDays) {
                 		doUpdate = DoUpdate();
                 	}
@@ -320,10 +318,9 @@ namespace AutoUpdateUSB
                 var transferOptions = new TransferOptions();
                 transferOptions.SpeedLimit = 16384;
                 var remotePath = "/Release Notes/Release Notes.txt";
-                var path = drivePath;
                 if (session.FileExists(remotePath))
                 {
-                    session.GetFiles(remotePath, path).Check();
+                    session.GetFiles(remotePath, drivePath).Check();
                 }
             }
         }
