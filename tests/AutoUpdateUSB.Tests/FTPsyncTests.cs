@@ -12,14 +12,14 @@ namespace AutoUpdateUSB.Tests
 {
     // Each test runs the built program as its users do: through stubs/stick.sh on a fresh copy of stubs/stick/,
     // against stubs/ftpserver.sh serving stubs/ftp/.
-    public class JobTests
+    public class FTPsyncTests
     {
         private static readonly string _repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
         private const string Launched = "Fenbedex Manual System started in /media/FENBEDEX DMS/data";
         private const string Question = "Would you like to update?(Y/N)";
         private readonly string _stick = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
-        public JobTests()
+        public FTPsyncTests()
         {
             Sh("cp -r stubs/stick '" + _stick + "'");
         }
